@@ -102,10 +102,9 @@ namespace VATCalculationPlugin.Plugins
 				return;
 
 			// don't execute the action if the no tax field is set to true
-			if (entity.Attributes.Contains(NOTAX_FIELD_NAME) && (bool)entity.Attributes[NOTAX_FIELD_NAME] && entity.Attributes.Contains(PRODUCTID_FIELD_NAME))
+			if (entity.Attributes.Contains(NOTAX_FIELD_NAME) && (bool)entity.Attributes[NOTAX_FIELD_NAME])
 			{
-				// Skipped only when the line also has a product. A write-in line marked no tax
-				// still goes on.
+				// Skipped for product and write-in lines alike.
 				return;
 			}
 

@@ -80,11 +80,12 @@ namespace VATCalculationPlugin.Tests
 		}
 
 		/// <summary>
-		/// A write-in line takes its own configuration, even when marked no tax, and seeks no default.
+		/// A write-in line takes its own configuration, gets none when marked no tax, and seeks no
+		/// default.
 		/// </summary>
 		[Theory]
 		[InlineData(true, false, 45.0)]
-		[InlineData(true, true, 45.0)]
+		[InlineData(true, true, null)]
 		[InlineData(false, false, null)]
 		public void WriteInLineTakesItsOwnConfiguration(bool ownConfig, bool noTax, double? expected)
 		{
