@@ -197,8 +197,6 @@ namespace VATCalculationPlugin.Plugins
 			// example, 25 gives a rate of 0.25.
 			decimal rate = Convert.ToDecimal(((Double)vatConfig.Attributes[VATCONFIG_PERCENT_FIELD_NAME] / 100.0));
 
-			IPluginExecutionContext context = localContext.PluginExecutionContext;
-
 			if (!entity.Attributes.Contains(BASEAMOUNT_FIELD_NAME))
 			{
 				return;
